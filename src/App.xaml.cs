@@ -258,7 +258,7 @@ public partial class App : Application
         WriteForwardedArchivePath(pipe, archivePath);
         int value = pipe.ReadByte();
         // -1 means the server closed without replying.
-        return value >= 0 ? (ForwardResult)(byte)value : ForwardResult.Unavailable;
+        return value >= 0 ? (ForwardResult)value : ForwardResult.Unavailable;
     }
 
     private static void WriteForwardedArchivePath(Stream stream, string archivePath)
